@@ -98,7 +98,7 @@ namespace LeviathanAxe.Throwing
             bool secondaryHeld = GameAccess.SecondaryAttackHold(_player);
             if (!secondaryHeld) _secondaryLatched = false;
             // During wind-up, any release of the secondary button before 0.35 s marks the throw as
-            // resting rather than charged.
+            // horizontal rather than vertical.
             if (_throwStart >= 0f && _launchKind == ThrowKind.None)
             {
                 _releasedInWindUp |= !secondaryHeld;
@@ -171,9 +171,9 @@ namespace LeviathanAxe.Throwing
         internal ThrowKind TakeLaunchKind()
         {
             // The attack can launch before wind-up ends; deciding here then still publishes the
-            // kind, and an undecided one falls back to Resting.
+            // kind, and an undecided one falls back to Horizontal.
             if (_throwStart >= 0f && _launchKind == ThrowKind.None) Decide();
-            ThrowKind kind = _launchKind == ThrowKind.None ? ThrowKind.Resting : _launchKind;
+            ThrowKind kind = _launchKind == ThrowKind.None ? ThrowKind.Horizontal : _launchKind;
             _throwStart = -1f;
             _launchKind = ThrowKind.None;
             return kind;
@@ -181,9 +181,9 @@ namespace LeviathanAxe.Throwing
 
         private void Decide()
         {
-            // Holding through the whole wind-up gives Charged; the kind is written to the ZDO so
+            // Holding through the whole wind-up gives Vertical; the kind is written to the ZDO so
             // peers see the same swing.
-            _launchKind = _releasedInWindUp ? ThrowKind.Resting : ThrowKind.Charged;
+            _launchKind = _releasedInWindUp ? ThrowKind.Horizontal : ThrowKind.Vertical;
             ZDO zdo = _nview != null && _nview.IsValid() ? _nview.GetZDO() : null;
             if (zdo != null) AxeNet.WriteSwing(zdo, _launchKind, AxeNet.NowTicks());
         }

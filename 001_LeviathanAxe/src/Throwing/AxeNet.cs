@@ -56,7 +56,7 @@ internal static class AxeNet
         // The phase is always written; an idle state leaves the other fields holding their last
         // values, which readers must ignore.
         zdo.Set(PhaseKey, (int)state.Phase);
-        if (state.Phase != AxePhase.Idle)
+        if (state.Phase != AxePhase.None)
         {
             zdo.Set(TimeKey, state.StartTicks);
             zdo.Set(PositionKey, state.Position);

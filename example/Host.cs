@@ -1,0 +1,205 @@
+// The host's part of the start: what the game with its mod loader does for the two plugins, and no more.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace LeviathanAxe.Example
+{
+    public sealed class Host
+    {
+        public const float FrameTime = 0.02f;
+        private static readonly string[] PluginFiles = { "LeviathanAxe.dll", "LeviathanAxe.Module.dll" };
+        private static readonly int PhaseKey = "LeviathanAxe_phase".GetStableHashCode();
+
+        private readonly GameObject _manager;
+        private readonly List<BaseUnityPlugin> _plugins = new List<BaseUnityPlugin>();
+        private Player _peer;
+        // The records the peer has a copy of; null until the peer joins.
+        private HashSet<ZDO> _mirrored;
+        private int _lastPhase;
+
+        public Player Player { get; }
+        public IReadOnlyList<BaseUnityPlugin> Plugins => _plugins;
+        public bool Quit { get; private set; }
+
+        // Loads the plugins as the mod loader does, builds the world, raises the content event
+        // and spawns the local player with a Leviathan equipped.
+        public Host(string configFolder)
+        {
+            GameWorld.Reset();
+            Paths.ConfigPath = configFolder;
+            _manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(_manager);
+            foreach (string file in PluginFiles)
+            {
+                Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, file));
+                foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
+                    _plugins.Add((BaseUnityPlugin)_manager.AddComponent(type));
+            }
+
+            GameWorld.Build();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            Player = GameWorld.SpawnPlayer(Vector3.zero);
+            GameObject leviathan = ZNetScene.instance.GetPrefab("LeviathanAxe");
+            if (leviathan != null)
+            {
+                ItemDrop.ItemData item = leviathan.GetComponent<ItemDrop>().m_itemData.Clone();
+                Player.GetInventory().AddItem(item);
+                Player.EquipItem(item, true);
+            }
+            Frames(FrameTime);
+        }
+
+        // Runs one command line; returns false for a line it does not understand.
+        public bool Run(string line)
+        {
+            string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) return true;
+            switch (words[0].ToLowerInvariant())
+            {
+                case "spawn" when words.Length == 5:
+                    GameObject spawned = GameWorld.Spawn(words[1], Vector(words, 2));
+                    System.Console.WriteLine(spawned != null ? $"spawned {words[1]} at {spawned.transform.position}" : $"cannot spawn {words[1]}");
+                    return spawned != null;
+                case "look" when words.Length == 4:
+                    Player.SetLookDir(Vector(words, 1) - Player.m_eye.position);
+                    return true;
+                case "hold" when words.Length == 2: return Input(words[1], true);
+                case "release" when words.Length == 2: return Input(words[1], false);
+                case "press" when words.Length == 2:
+                    if (!Input(words[1], true)) return false;
+                    Frames(FrameTime);
+                    return Input(words[1], false);
+                case "wait" when words.Length == 2:
+                    Frames(float.Parse(words[1], CultureInfo.InvariantCulture));
+                    return true;
+                case "set" when words.Length == 3: return Set(words[1], words[2]);
+                case "status": Status(); return true;
+                case "drop": return Drop();
+                case "peer": Peer(); return true;
+                case "quit":
+                    UnityEngine.Object.Destroy(_plugins[0]);
+                    Frames(FrameTime);
+                    Quit = true;
+                    return true;
+            }
+            System.Console.WriteLine($"unknown command: {line}");
+            return false;
+        }
+
+        // Runs frames for the given time, reporting the axe's phase when it changes.
+        public void Frames(float seconds)
+        {
+            for (float t = 0f; t < seconds - 1e-4f; t += FrameTime)
+            {
+                PlayerLoop.RunFrame(FrameTime);
+                MirrorNewObjects();
+                ZDO zdo = Player != null && Player.GetComponent<ZNetView>().IsValid() ? Player.GetComponent<ZNetView>().GetZDO() : null;
+                int phase = zdo != null ? zdo.GetInt(PhaseKey, 0) : 0;
+                if (phase != _lastPhase)
+                {
+                    _lastPhase = phase;
+                    System.Console.WriteLine($"[axe] {PhaseName(phase)} at {AxePosition()} (t={Time.time:0.00})");
+                }
+            }
+        }
+
+        public static string PhaseName(int phase)
+        {
+            Type kind = Type.GetType("LeviathanAxe.Throwing.AxePhase, LeviathanAxe.Module");
+            return kind != null ? Enum.GetName(kind, phase) ?? phase.ToString() : phase.ToString();
+        }
+
+        // Where the thrown axe of the local player is, if one is out.
+        public string AxePosition()
+        {
+            var relay = UnityEngine.Object.FindObjectsByType<LeviathanAxe.Throwing.ThrownAxeRelay>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+                .FirstOrDefault(r => r.transform.root.GetComponent<Player>() == null);
+            return relay != null ? relay.transform.position.ToString() : "hand";
+        }
+
+        private bool Input(string name, bool down)
+        {
+            if (Enum.TryParse(name, true, out KeyCode key) && !IsButton(name))
+                UnityEngine.Input.SetKey(key, down);
+            else
+                ZInput.SetButton(name, down);
+            return true;
+        }
+
+        private static bool IsButton(string name) =>
+            name is "Attack" or "SecondaryAttack" or "Hide" or "JoyHide" || name.StartsWith("Hotbar");
+
+        private bool Set(string name, string value)
+        {
+            ConfigFile config = _plugins[0].Config;
+            ConfigEntryBase entry = config.Keys.Where(d => d.Key == name).Select(d => config[d]).FirstOrDefault();
+            if (entry == null)
+            {
+                System.Console.WriteLine($"no setting {name}");
+                return false;
+            }
+            entry.SetSerializedValue(value);
+            System.Console.WriteLine($"{name} = {entry.GetSerializedValue()}");
+            return true;
+        }
+
+        private bool Drop()
+        {
+            Inventory inventory = Player.GetInventory();
+            ItemDrop.ItemData axe = inventory.GetAllItems().FirstOrDefault(LeviathanAxe.Content.LeviathanItem.Is);
+            if (axe == null) return false;
+            if (Player.IsItemEquiped(axe)) Player.UnequipItem(axe, false);
+            inventory.RemoveItem(axe);
+            System.Console.WriteLine("the Leviathan left the inventory");
+            return true;
+        }
+
+        // A second peer joins: it makes its own, non-owning copy of the local player, then of
+        // every networked object spawned from now on, as that peer would receive them.
+        private void Peer()
+        {
+            _mirrored = new HashSet<ZDO>(OwnedRecords());
+            GameObject copy = ZNetScene.instance.CreateObject(Player.GetComponent<ZNetView>().GetZDO());
+            _peer = copy != null ? copy.GetComponent<Player>() : null;
+            System.Console.WriteLine(_peer != null ? "peer: a non-owning view of the local player mirrors the axe" : "peer: no copy");
+        }
+
+        public Player PeerPlayer => _peer;
+
+        private void MirrorNewObjects()
+        {
+            if (_mirrored == null) return;
+            foreach (ZDO zdo in OwnedRecords().ToList())
+            {
+                if (_mirrored.Add(zdo)) ZNetScene.instance.CreateObject(zdo);
+            }
+        }
+
+        private static IEnumerable<ZDO> OwnedRecords() =>
+            UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+                .Where(view => view.IsValid() && view.IsOwner()).Select(view => view.GetZDO());
+
+        private void Status()
+        {
+            System.Console.WriteLine($"player: health {Player.GetHealth():0.0}, right hand {Player.RightItem?.m_shared.m_name ?? "empty"}, axe {PhaseName(_lastPhase)} at {AxePosition()}");
+            foreach (Character character in Character.GetAllCharacters())
+            {
+                if (character == Player) continue;
+                System.Console.WriteLine($"{character.name}: health {character.GetHealth():0.0} at {character.transform.position}");
+            }
+        }
+
+        private static Vector3 Vector(string[] words, int first) => new Vector3(
+            float.Parse(words[first], CultureInfo.InvariantCulture),
+            float.Parse(words[first + 1], CultureInfo.InvariantCulture),
+            float.Parse(words[first + 2], CultureInfo.InvariantCulture));
+    }
+}
