@@ -30,8 +30,9 @@ namespace LeviathanAxe.Example
         public bool Quit { get; private set; }
 
         // Loads the plugins as the mod loader does, builds the world, raises the content event
-        // and spawns the local player with a Leviathan equipped.
-        public Host(string configFolder)
+        // and spawns the local player with a Leviathan equipped. worldBuilt runs between the world
+        // and the content event (a test takes a game prefab out there).
+        public Host(string configFolder, Action worldBuilt = null)
         {
             GameWorld.Reset();
             Paths.ConfigPath = configFolder;
@@ -45,6 +46,9 @@ namespace LeviathanAxe.Example
             }
 
             GameWorld.Build();
+            worldBuilt?.Invoke();
+            // This host has graphics: the item's icon is rendered.
+            GUIManager.Headless = false;
             PrefabManager.RaiseVanillaPrefabsAvailable();
             Player = GameWorld.SpawnPlayer(Vector3.zero);
             GameObject leviathan = ZNetScene.instance.GetPrefab("LeviathanAxe");
@@ -87,6 +91,7 @@ namespace LeviathanAxe.Example
                 case "quit":
                     UnityEngine.Object.Destroy(_plugins[0]);
                     Frames(FrameTime);
+                    ModuleStatus();
                     Quit = true;
                     return true;
             }
@@ -190,11 +195,45 @@ namespace LeviathanAxe.Example
         private void Status()
         {
             System.Console.WriteLine($"player: health {Player.GetHealth():0.0}, right hand {Player.RightItem?.m_shared.m_name ?? "empty"}, axe {PhaseName(_lastPhase)} at {AxePosition()}");
+            LookStatus();
+            ModuleStatus();
             foreach (Character character in Character.GetAllCharacters())
             {
                 if (character == Player) continue;
-                System.Console.WriteLine($"{character.name}: health {character.GetHealth():0.0} at {character.transform.position}");
+                Animator animator = character.GetComponentInChildren<Animator>();
+                var block = new MaterialPropertyBlock();
+                character.GetComponentInChildren<SkinnedMeshRenderer>()?.GetPropertyBlock(block);
+                string effects = string.Join(" ", character.GetSEMan().GetStatusEffects().Select(e => e.name));
+                System.Console.WriteLine($"{character.name}: health {character.GetHealth():0.0} at {character.transform.position}, " +
+                    $"effects [{effects}], animator speed {animator?.speed ?? 0f:0.####}, snow {(block.GetFloat("_SnowCover") > 0f ? "yes" : "no")}");
             }
+        }
+
+        // The module's patches by Harmony id and its components on the local player.
+        private void ModuleStatus()
+        {
+            var owners = HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners)
+                .Where(o => o.StartsWith("cybetec.LeviathanAxe.module.")).GroupBy(o => o).Select(g => $"{g.Key} on {g.Count()} methods");
+            var parts = Player.GetComponents<MonoBehaviour>().Where(c => c.GetType().Assembly.GetName().Name == "LeviathanAxe.Module").Select(c => c.GetType().Name);
+            System.Console.WriteLine($"module: patches [{string.Join(", ", owners)}], on the player [{string.Join(", ", parts)}]");
+        }
+
+        // The held axe's glow (its renderer's block, else its material), the lights in the right
+        // hand, and the right arm's bones as the player shows them this frame.
+        private void LookStatus()
+        {
+            VisEquipment visual = Player.GetVisEquipment();
+            Renderer model = visual?.GetRightItemInstance()?.transform.Find("Model")?.GetComponent<Renderer>();
+            var block = new MaterialPropertyBlock();
+            model?.GetPropertyBlock(block);
+            int emission = Shader.PropertyToID("_EmissionColor");
+            string glow = model == null ? "none" : (block.HasProperty(emission) ? block.GetColor(emission) : model.sharedMaterial.GetColor(emission)).ToString();
+            var lights = visual?.m_rightHand.GetComponentsInChildren<Light>().Select(l => $"{l.name} {(l.enabled ? "on" : "off")} {l.intensity:0.00}/{l.range:0.0} m");
+            System.Console.WriteLine($"held axe: emission {glow}, lights [{string.Join(", ", lights ?? Enumerable.Empty<string>())}]");
+            Animator animator = Player.GetComponentInChildren<Animator>();
+            var arm = new[] { HumanBodyBones.RightShoulder, HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, HumanBodyBones.RightHand }
+                .Select(b => $"{b} {animator.GetBoneTransform(b)?.localRotation.eulerAngles}");
+            System.Console.WriteLine($"right arm: {string.Join(", ", arm)}");
         }
 
         private static Vector3 Vector(string[] words, int first) => new Vector3(

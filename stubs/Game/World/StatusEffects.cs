@@ -126,7 +126,7 @@ public partial class SEMan
         copy.name = registered.name;
         m_statusEffects.Add(copy);
         copy.Setup(m_character);
-        WorldLog.Report($"status effect {copy.name} added to {Who()}");
+        WorldLog.Report($"status effect {copy.name} added to {Who()}{(copy.m_ttl > 0f ? $" for {copy.m_ttl:0.##} s" : "")}");
         return copy;
     }
 
