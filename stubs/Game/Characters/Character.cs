@@ -114,6 +114,7 @@ public partial class Character : MonoBehaviour, IDestructible
     }
 
     public BaseAI GetBaseAI() => m_baseAI;
+    public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     public virtual bool IsPlayer() => false;
