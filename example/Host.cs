@@ -86,6 +86,7 @@ namespace LeviathanAxe.Example
                     return true;
                 case "set" when words.Length == 3: return Set(words[1], words[2]);
                 case "status": Status(); return true;
+                case "destroy" when words.Length == 4: return DestroyAt(Vector(words, 1));
                 case "drop": return Drop();
                 case "peer": Peer(); return true;
                 case "quit":
@@ -153,6 +154,17 @@ namespace LeviathanAxe.Example
             }
             entry.SetSerializedValue(value);
             System.Console.WriteLine($"{name} = {entry.GetSerializedValue()}");
+            return true;
+        }
+
+        // The placed piece nearest the point goes, as when a player in the game breaks it.
+        private static bool DestroyAt(Vector3 point)
+        {
+            ZNetView piece = Physics.OverlapSphere(point, 1f).Select(c => c.GetComponentInParent<ZNetView>())
+                .FirstOrDefault(view => view != null && view.GetComponent<Character>() == null);
+            if (piece == null) return false;
+            System.Console.WriteLine($"destroyed {piece.name} at {piece.transform.position}");
+            ZNetScene.instance.Destroy(piece.gameObject);
             return true;
         }
 
