@@ -196,7 +196,10 @@ namespace LeviathanAxe.Example
             if (_mirrored == null) return;
             foreach (ZDO zdo in OwnedRecords().ToList())
             {
-                if (_mirrored.Add(zdo)) ZNetScene.instance.CreateObject(zdo);
+                if (!_mirrored.Add(zdo)) continue;
+                GameObject copy = ZNetScene.instance.CreateObject(zdo);
+                Transform smoke = copy != null ? copy.transform.Find("smoke") : null;
+                if (smoke != null) System.Console.WriteLine($"peer: received {copy.name}, smoke {(smoke.gameObject.activeSelf ? "on" : "off")}");
             }
         }
 
@@ -209,6 +212,7 @@ namespace LeviathanAxe.Example
             System.Console.WriteLine($"player: health {Player.GetHealth():0.0}, right hand {Player.RightItem?.m_shared.m_name ?? "empty"}, axe {PhaseName(_lastPhase)} at {AxePosition()}");
             LookStatus();
             ModuleStatus();
+            PeerStatus();
             foreach (Character character in Character.GetAllCharacters())
             {
                 if (character == Player) continue;
@@ -216,9 +220,18 @@ namespace LeviathanAxe.Example
                 var block = new MaterialPropertyBlock();
                 character.GetComponentInChildren<SkinnedMeshRenderer>()?.GetPropertyBlock(block);
                 string effects = string.Join(" ", character.GetSEMan().GetStatusEffects().Select(e => e.name));
-                System.Console.WriteLine($"{character.name}: health {character.GetHealth():0.0} at {character.transform.position}, " +
+                System.Console.WriteLine($"{character.name}{(character.GetComponent<ZNetView>().IsOwner() ? "" : " (peer copy)")}: health {character.GetHealth():0.0} at {character.transform.position}, " +
                     $"effects [{effects}], animator speed {animator?.speed ?? 0f:0.####}, snow {(block.GetFloat("_SnowCover") > 0f ? "yes" : "no")}");
             }
+        }
+
+        // Once a peer joined, its keeper mirrors the flight with an axe of its own: two in the world.
+        private void PeerStatus()
+        {
+            if (_peer == null) return;
+            var axes = UnityEngine.Object.FindObjectsByType<LeviathanAxe.Throwing.ThrownAxeRelay>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+                .Where(r => r.transform.root.GetComponent<Player>() == null).Select(r => r.transform.position.ToString()).ToList();
+            System.Console.WriteLine($"peer: thrown axes in the world {axes.Count}{(axes.Count > 0 ? " at " + string.Join(", ", axes) : "")}");
         }
 
         // The module's patches by Harmony id and its components on the local player.

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): layers, colliders as their world bounds, ray and sphere queries, Rigidbody that keeps its settings; a plain stand-in so the mod's code runs; not Unity's code.
+// Stand-in for the Unity engine (UnityEngine): layers, colliders as their world bounds, ray and sphere queries, a Rigidbody that falls and rests; a plain stand-in so the mod's code runs; not Unity's code.
 using System;
 using System.Collections.Generic;
 
@@ -239,7 +239,8 @@ namespace UnityEngine
         internal override Bounds LocalBounds() => m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
-    // Keeps its settings and never simulates: it lies asleep where its transform puts it.
+    // A plain body: in each fixed step an awake body falls under gravity and moves by its velocity
+    // (its turning is not simulated) until it comes down on a collider below, then it sleeps.
     public partial class Rigidbody : Component
     {
         private float m_Mass = 1f;
@@ -249,6 +250,7 @@ namespace UnityEngine
         private bool m_IsKinematic;
         private Vector3 m_LinearVelocity;
         private Vector3 m_AngularVelocity;
+        private bool m_Sleeping;
         private float m_MaxAngularVelocity = 7f;
         private RigidbodyInterpolation m_Interpolation;
         private CollisionDetectionMode m_CollisionDetectionMode;
@@ -259,8 +261,8 @@ namespace UnityEngine
         public float angularDamping { get => m_AngularDamping; set => m_AngularDamping = value; }
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
-        public Vector3 linearVelocity { get => m_LinearVelocity; set => m_LinearVelocity = value; }
-        public Vector3 velocity { get => m_LinearVelocity; set => m_LinearVelocity = value; }
+        public Vector3 linearVelocity { get => m_LinearVelocity; set { m_LinearVelocity = value; m_Sleeping = false; } }
+        public Vector3 velocity { get => m_LinearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
         public float maxAngularVelocity { get => m_MaxAngularVelocity; set => m_MaxAngularVelocity = value; }
         public RigidbodyInterpolation interpolation { get => m_Interpolation; set => m_Interpolation = value; }
@@ -275,26 +277,57 @@ namespace UnityEngine
 
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
 
-        public bool IsSleeping() => true;
+        public bool IsSleeping() => m_Sleeping;
 
-        public void Sleep()
-        {
-        }
+        public void Sleep() => m_Sleeping = true;
 
-        public void WakeUp()
+        public void WakeUp() => m_Sleeping = false;
+
+        internal override void OnEngineAwake() => Physics.Bodies.Add(this);
+
+        internal override void OnEngineDestroy() => Physics.Bodies.Remove(this);
+
+        // One fixed step: gravity and damping, then the move, stopped by the first collider in
+        // the way; on one below (an upward face) the body comes to rest and sleeps, along a wall
+        // it slides.
+        internal void Step(float dt)
         {
+            if (m_Sleeping || m_IsKinematic || (!m_UseGravity && m_LinearVelocity == Vector3.zero))
+            {
+                m_Sleeping = true;
+                return;
+            }
+            if (m_UseGravity)
+            {
+                m_LinearVelocity += Physics.gravity * dt;
+            }
+            m_LinearVelocity *= 1f / (1f + m_LinearDamping * dt);
+            Vector3 move = m_LinearVelocity * dt;
+            if (!Physics.SweepBody(this, move, out float distance, out Vector3 normal))
+            {
+                transform.position += move;
+                return;
+            }
+            transform.position += move.normalized * distance;
+            if (normal.y > 0.5f)
+            {
+                m_LinearVelocity = Vector3.zero;
+                m_AngularVelocity = Vector3.zero;
+                m_Sleeping = true;
+                return;
+            }
+            m_LinearVelocity = Vector3.ProjectOnPlane(m_LinearVelocity, normal);
         }
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
 
-        // Only the change of velocity is kept; nothing moves the body.
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (m_IsKinematic)
             {
                 return;
             }
-            m_LinearVelocity += Change(force, mode);
+            linearVelocity += Change(force, mode);
         }
 
         public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
@@ -328,6 +361,7 @@ namespace UnityEngine
         public const int AllLayers = ~0;
 
         internal static readonly List<Collider> Colliders = new List<Collider>();
+        internal static readonly List<Rigidbody> Bodies = new List<Rigidbody>();
         private static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -336,9 +370,82 @@ namespace UnityEngine
         internal static void Reset()
         {
             Colliders.Clear();
+            Bodies.Clear();
             Ignored.Clear();
             gravity = new Vector3(0f, -9.81f, 0f);
             queriesHitTriggers = true;
+        }
+
+        // ------------------------------------------------------------- simulation
+
+        // Not Unity's API: the physics step of a fixed step, for every body on an active object.
+        internal static void Simulate(float dt)
+        {
+            foreach (Rigidbody body in Bodies.ToArray())
+            {
+                if (!body.m_Destroyed && body.gameObject.activeInHierarchy)
+                {
+                    body.Step(dt);
+                }
+            }
+        }
+
+        // The body's own colliders, as one box, swept along the move against every other solid
+        // collider's bounds (each grown by the box's half size): the nearest face met and how far.
+        // A collider the box already overlaps stops it only when the box sinks into its top.
+        internal static bool SweepBody(Rigidbody body, Vector3 move, out float distance, out Vector3 normal)
+        {
+            distance = move.magnitude;
+            normal = Vector3.zero;
+            if (distance < 1E-6f)
+            {
+                return false;
+            }
+            var own = new List<Collider>();
+            var box = new Bounds(body.transform.position, Vector3.zero);
+            foreach (Collider c in body.GetComponentsInChildren<Collider>())
+            {
+                if (c.Queryable && !c.isTrigger)
+                {
+                    if (own.Count == 0)
+                    {
+                        box = c.bounds;
+                    }
+                    box.Encapsulate(c.bounds);
+                    own.Add(c);
+                }
+            }
+            Vector3 dir = move / distance;
+            bool found = false;
+            foreach (Collider c in Colliders.ToArray())
+            {
+                if (!c.Queryable || c.isTrigger || own.Contains(c) || own.Exists(o => GetIgnoreCollision(o, c)))
+                {
+                    continue;
+                }
+                Bounds other = c.bounds;
+                if (!RayBox(box.center, dir, other.min - box.extents, other.max + box.extents, out float enter, out float exit, out Vector3 face)
+                    || exit < 0f)
+                {
+                    continue;
+                }
+                if (enter < 0f)
+                {
+                    if (dir.y >= 0f || box.center.y < other.max.y)
+                    {
+                        continue;
+                    }
+                    enter = 0f;
+                    face = Vector3.up;
+                }
+                if (enter <= distance)
+                {
+                    distance = enter;
+                    normal = face;
+                    found = true;
+                }
+            }
+            return found;
         }
 
         // ----------------------------------------------------------- collision pairs

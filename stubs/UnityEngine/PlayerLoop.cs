@@ -175,6 +175,7 @@ namespace UnityEngine
                         Messages.Send(b, "FixedUpdate");
                     }
                 }
+                Physics.Simulate(Time.fixedDeltaTime);
                 Time.inFixedTimeStep = false;
             }
             Time.deltaTime = dt;

@@ -45,7 +45,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
             damage.m_pickaxe = 0f;
         }
         m_damages.Apply(ref damage);
-        float left = WorldDamage.Take(m_nview, m_health, damage.GetTotalDamage() + damage.m_chop + damage.m_pickaxe, "damage");
+        float left = WorldDamage.Take(m_nview, m_health, damage.GetTotalDamage(), "damage");
         if (left > 0f)
         {
             return;
@@ -224,7 +224,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         }
         HitData.DamageTypes damage = hit.m_damage;
         m_damages.Apply(ref damage);
-        if (WorldDamage.Take(m_nview, m_health, damage.GetTotalDamage() + damage.m_chop + damage.m_pickaxe, "damage") <= 0f)
+        if (WorldDamage.Take(m_nview, m_health, damage.GetTotalDamage(), "damage") <= 0f)
         {
             WorldDamage.Remove(gameObject, "broke");
         }
