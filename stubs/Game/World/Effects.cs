@@ -43,6 +43,10 @@ public partial class EffectList
             }
             created.Add(made);
         }
+        if (created.Count > 0)
+        {
+            WorldLog.Report($"effect {string.Join(", ", created.ConvertAll(made => made.name.Replace("(Clone)", "")))} at {WorldLog.Place(basePos)}");
+        }
         return created.ToArray();
     }
 }
