@@ -126,7 +126,8 @@ namespace LeviathanAxe.Example
         // Where the thrown axe of the local player is, if one is out.
         public string AxePosition()
         {
-            var relay = UnityEngine.Object.FindObjectsByType<LeviathanAxe.Throwing.ThrownAxeRelay>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+            // By instance id: the thrower's own axe is made before a peer's mirror of it.
+            var relay = UnityEngine.Object.FindObjectsByType<LeviathanAxe.Throwing.ThrownAxeRelay>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID)
                 .FirstOrDefault(r => r.transform.root.GetComponent<Player>() == null);
             return relay != null ? relay.transform.position.ToString() : "hand";
         }
@@ -229,7 +230,7 @@ namespace LeviathanAxe.Example
         private void PeerStatus()
         {
             if (_peer == null) return;
-            var axes = UnityEngine.Object.FindObjectsByType<LeviathanAxe.Throwing.ThrownAxeRelay>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+            var axes = UnityEngine.Object.FindObjectsByType<LeviathanAxe.Throwing.ThrownAxeRelay>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID)
                 .Where(r => r.transform.root.GetComponent<Player>() == null).Select(r => r.transform.position.ToString()).ToList();
             System.Console.WriteLine($"peer: thrown axes in the world {axes.Count}{(axes.Count > 0 ? " at " + string.Join(", ", axes) : "")}");
         }

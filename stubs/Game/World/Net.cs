@@ -225,7 +225,7 @@ public partial class ZNetScene : MonoBehaviour
         }
     }
 
-    // Owned objects keep their record's place current; copies whose record went are removed.
+    // Owned objects keep their record's place current; copies follow it, or go with their record.
     private void LateUpdate()
     {
         foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
@@ -247,6 +247,11 @@ public partial class ZNetScene : MonoBehaviour
                 m_peers.RemoveAt(i);
                 view.ResetZDO();
                 Object.Destroy(view.gameObject);
+            }
+            else if (view.GetZDO() != null)
+            {
+                // A copy stands where its record says, as the game's transform sync puts it.
+                view.transform.SetPositionAndRotation(view.GetZDO().GetPosition(), view.GetZDO().GetRotation());
             }
         }
     }
