@@ -24,24 +24,11 @@ namespace UnityEngine
             m_Components.Add(m_Transform);
         }
 
-        public GameObject(string name, params Type[] components)
-            : this(name)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform => m_Transform;
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -130,36 +117,11 @@ namespace UnityEngine
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
             Collect(this, found, false, false);
             return found.ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var found = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    found.Add(c);
-                }
-            }
-            return found.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            Collect(this, results, false, false);
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -171,18 +133,6 @@ namespace UnityEngine
             return found.Count > 0 ? found[0] : default;
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (Component c in GetComponentsInChildren<Component>(includeInactive))
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -190,12 +140,6 @@ namespace UnityEngine
             var found = new List<T>();
             Collect(this, found, true, includeInactive);
             return found.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            Collect(this, results, true, includeInactive);
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -216,36 +160,6 @@ namespace UnityEngine
                 }
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy)
-                {
-                    continue;
-                }
-                Component match = t.gameObject.GetComponent(type);
-                if (match != null)
-                {
-                    return match;
-                }
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    Collect(t.gameObject, found, false, true);
-                }
-            }
-            return found.ToArray();
         }
 
         // Depth first, this object before its children, as Unity walks them.
@@ -277,20 +191,6 @@ namespace UnityEngine
                 }
             }
             return false;
-        }
-
-        // -------------------------------------------------------------------- find
-
-        public static GameObject Find(string name)
-        {
-            foreach (Object obj in Live)
-            {
-                if (obj is GameObject go && go.activeInHierarchy && go.name == name)
-                {
-                    return go;
-                }
-            }
-            return null;
         }
 
         // ---------------------------------------------------------------- destroy
@@ -343,8 +243,6 @@ namespace UnityEngine
 
         public Transform transform => m_GameObject != null ? m_GameObject.transform : null;
 
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-
         internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
 
         internal override void SetName(string value)
@@ -359,25 +257,12 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
-
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_GameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         // Built-in components hook their own start and end here (MonoBehaviours get messages instead).
         internal virtual void OnEngineAwake()
@@ -456,19 +341,6 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
-        public void Invoke(string methodName, float time) => PlayerLoop.AddInvoke(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-            PlayerLoop.AddInvoke(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => PlayerLoop.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => PlayerLoop.CancelInvoke(this, methodName);
-
-        public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
-
     }
 
     // Messages called by name, as Unity calls them: the object's own method (any access), looked up once per type.

@@ -29,12 +29,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using JsonDocument document = JsonDocument.Parse(json);
-            Fill(objectToOverwrite, objectToOverwrite.GetType(), document.RootElement);
-        }
-
         private static object New(Type type) =>
             type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(type, nonPublic: true)

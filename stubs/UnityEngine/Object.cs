@@ -83,19 +83,6 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- Instantiate
 
-        public static Object Instantiate(Object original) => Copy(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Copy(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            Copy(original, parent, instantiateInWorldSpace, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Copy(original, null, true, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Copy(original, parent, true, position, rotation);
-
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false, null, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object =>
@@ -210,9 +197,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Array.ConvertAll(FindObjectsByType(typeof(T), findObjectsInactive, sortMode), o => (T)o);
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) =>
-            FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
         {
             var found = new List<Object>();
@@ -239,14 +223,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            T[] all = FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
     }
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true)]
@@ -281,13 +257,5 @@ namespace UnityEngine
             Messages.Send(this, "OnDestroy");
             MarkDestroyed();
         }
-    }
-
-    public static partial class Debug
-    {
-        public static void Log(object message) => System.Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.Out.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => System.Console.Error.WriteLine(exception);
     }
 }

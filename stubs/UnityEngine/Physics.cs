@@ -11,50 +11,22 @@ namespace UnityEngine
         Collide,
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
-    }
-
     public enum CollisionDetectionMode
     {
         Discrete,
-        Continuous,
         ContinuousDynamic,
-        ContinuousSpeculative,
     }
 
     public enum RigidbodyInterpolation
     {
         None,
         Interpolate,
-        Extrapolate,
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezePosition = 14,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezeRotation = 112,
-        FreezeAll = 126,
     }
 
     public partial struct LayerMask
     {
         // The layer table: Unity's built-in layers and the names the game uses.
         private static readonly string[] Names = BuildNames();
-
-        private int m_Mask;
 
         private static string[] BuildNames()
         {
@@ -75,13 +47,6 @@ namespace UnityEngine
             }
             return names;
         }
-
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
 
@@ -108,8 +73,6 @@ namespace UnityEngine
         private float m_Distance;
 
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
 
         public Vector3 point { get => m_Point; set => m_Point = value; }
 
@@ -120,11 +83,6 @@ namespace UnityEngine
 
     public partial class PhysicsMaterial : Object
     {
-
-        public PhysicsMaterial(string name)
-        {
-            this.name = name;
-        }
     }
 
     public partial class Collider : Component
@@ -138,8 +96,6 @@ namespace UnityEngine
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
 
         public PhysicsMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
-
-        public PhysicsMaterial material { get => m_Material; set => m_Material = value; }
 
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
 
@@ -162,8 +118,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         // Live for queries: enabled on an object active in the hierarchy.
         internal bool Queryable => m_Enabled && !m_Destroyed && gameObject != null && gameObject.activeInHierarchy;
@@ -196,8 +150,6 @@ namespace UnityEngine
         private Vector3 m_Center;
         private float m_Radius = 0.5f;
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-
         public float radius { get => m_Radius; set => m_Radius = value; }
 
         internal override Bounds LocalBounds() => new Bounds(m_Center, Vector3.one * (2f * m_Radius));
@@ -215,9 +167,6 @@ namespace UnityEngine
         public float radius { get => m_Radius; set => m_Radius = value; }
 
         public float height { get => m_Height; set => m_Height = value; }
-
-        // 0, 1, 2: the capsule's axis is x, y or z.
-        public int direction { get => m_Direction; set => m_Direction = value; }
 
         internal override Bounds LocalBounds()
         {
@@ -254,34 +203,18 @@ namespace UnityEngine
         private float m_MaxAngularVelocity = 7f;
         private RigidbodyInterpolation m_Interpolation;
         private CollisionDetectionMode m_CollisionDetectionMode;
-        private RigidbodyConstraints m_Constraints;
 
         public float mass { get => m_Mass; set => m_Mass = value; }
         public float linearDamping { get => m_LinearDamping; set => m_LinearDamping = value; }
         public float angularDamping { get => m_AngularDamping; set => m_AngularDamping = value; }
-        public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
         public Vector3 linearVelocity { get => m_LinearVelocity; set { m_LinearVelocity = value; m_Sleeping = false; } }
-        public Vector3 velocity { get => m_LinearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
         public float maxAngularVelocity { get => m_MaxAngularVelocity; set => m_MaxAngularVelocity = value; }
         public RigidbodyInterpolation interpolation { get => m_Interpolation; set => m_Interpolation = value; }
         public CollisionDetectionMode collisionDetectionMode { get => m_CollisionDetectionMode; set => m_CollisionDetectionMode = value; }
-        public RigidbodyConstraints constraints { get => m_Constraints; set => m_Constraints = value; }
-
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
 
         public bool IsSleeping() => m_Sleeping;
-
-        public void Sleep() => m_Sleeping = true;
-
-        public void WakeUp() => m_Sleeping = false;
 
         internal override void OnEngineAwake() => Physics.Bodies.Add(this);
 
@@ -317,40 +250,6 @@ namespace UnityEngine
                 return;
             }
             m_LinearVelocity = Vector3.ProjectOnPlane(m_LinearVelocity, normal);
-        }
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (m_IsKinematic)
-            {
-                return;
-            }
-            linearVelocity += Change(force, mode);
-        }
-
-        public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
-
-        public void AddTorque(Vector3 torque, ForceMode mode)
-        {
-            if (m_IsKinematic)
-            {
-                return;
-            }
-            m_AngularVelocity += Change(torque, mode);
-        }
-
-        private Vector3 Change(Vector3 amount, ForceMode mode)
-        {
-            float mass = m_Mass > 0f ? m_Mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Force: return amount / mass * Time.fixedDeltaTime;
-                case ForceMode.Acceleration: return amount * Time.fixedDeltaTime;
-                case ForceMode.Impulse: return amount / mass;
-                default: return amount;
-            }
         }
     }
 
@@ -480,21 +379,9 @@ namespace UnityEngine
 
         // ------------------------------------------------------------------- rays
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             First(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -519,11 +406,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             First(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
 
-        // The All and NonAlloc forms also report what the sphere overlaps at its start: distance 0, point zero.
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
+        // The NonAlloc form also reports what the sphere overlaps at its start: distance 0, point zero.
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

@@ -8,15 +8,10 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledTime => fixedTime;
         public static int frameCount { get; internal set; }
         public static float timeSinceLevelLoad { get; internal set; }
-        public static float realtimeSinceStartup => time;
-        public static double timeAsDouble => time;
         public static bool inFixedTimeStep { get; internal set; }
     }
 
@@ -39,29 +34,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => Keys.TryGetValue(key, out var state) && state.down && state.frame == Time.frameCount;
 
-        public static bool GetKeyUp(KeyCode key) => Keys.TryGetValue(key, out var state) && !state.down && state.frame == Time.frameCount;
-
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static bool anyKey
-        {
-            get
-            {
-                foreach (var state in Keys.Values)
-                {
-                    if (state.down)
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-        }
-
         internal static void Reset()
         {
             Keys.Clear();
@@ -73,15 +45,6 @@ namespace UnityEngine
     {
         private static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float due)> PendingDestroys = new List<(Object, float)>();
-        private static readonly List<Invocation> Invocations = new List<Invocation>();
-
-        private sealed partial class Invocation
-        {
-            internal MonoBehaviour Target;
-            internal string Method;
-            internal float Due;
-            internal float Repeat;
-        }
 
         // Raised before LateUpdate, after every Update: where animation writes its poses.
         internal static event Action BeforeLateUpdate;
@@ -96,7 +59,6 @@ namespace UnityEngine
             if (component is MonoBehaviour behaviour)
             {
                 Behaviours.Remove(behaviour);
-                Invocations.RemoveAll(i => ReferenceEquals(i.Target, behaviour));
             }
         }
 
@@ -116,7 +78,7 @@ namespace UnityEngine
             PendingDestroys.Add((obj, due));
         }
 
-        // Runs one frame of dt seconds: fixed steps, Start, Update, invokes, animation, LateUpdate,
+        // Runs one frame of dt seconds: fixed steps, Start, Update, animation, LateUpdate,
         // the destroys that are due, then time moves on.
         public static void RunFrame(float dt)
         {
@@ -140,8 +102,6 @@ namespace UnityEngine
                     Messages.Send(b, "Update");
                 }
             }
-
-            RunInvokes();
 
             BeforeLateUpdate?.Invoke();
 
@@ -205,45 +165,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void AddInvoke(MonoBehaviour target, string method, float delay, float repeat)
-        {
-            Invocations.Add(new Invocation { Target = target, Method = method, Due = Time.time + delay, Repeat = repeat });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-        {
-            Invocations.RemoveAll(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            return Invocations.Exists(i => ReferenceEquals(i.Target, target) && i.Method == method);
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (Invocation call in Invocations.ToArray())
-            {
-                if (call.Due > Time.time || !Invocations.Contains(call))
-                {
-                    continue;
-                }
-                if (call.Repeat > 0f)
-                {
-                    call.Due += call.Repeat;
-                }
-                else
-                {
-                    Invocations.Remove(call);
-                }
-                // As in Unity, a disabled script still gets its invokes; an inactive object does not.
-                if (call.Target.gameObject.activeInHierarchy)
-                {
-                    Messages.Send(call.Target, call.Method);
-                }
-            }
-        }
-
         // Not Unity's API: destroys every object at once and starts time, input and physics afresh.
         public static void Reset()
         {
@@ -280,7 +201,6 @@ namespace UnityEngine
             Object.Live.Clear();
             Behaviours.Clear();
             PendingDestroys.Clear();
-            Invocations.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
             Time.fixedTime = 0f;
@@ -297,20 +217,11 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Exclaim, DoubleQuote, Hash, Dollar, Percent, Ampersand, Quote, LeftParen, RightParen, Asterisk, Plus, Comma, Minus, Period, Slash,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Colon, Semicolon, Less, Equals, Greater, Question, At,
-        LeftBracket = 91, Backslash, RightBracket, Caret, Underscore, BackQuote,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        LeftCurlyBracket, Pipe, RightCurlyBracket, Tilde, Delete,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         RightCommand, LeftCommand, LeftWindows, RightWindows, AltGr,
-        Help = 315, Print, SysReq, Break, Menu,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
     }
 }

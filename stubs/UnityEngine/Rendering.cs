@@ -1,16 +1,13 @@
 // Stand-in for the Unity engine (UnityEngine): renderers, meshes, materials, shaders, textures, sprites, lights, particles; a plain stand-in so the mod's code runs (nothing is drawn); not Unity's code.
 using System;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode
+    // The mod's files import this namespace but use none of its types; this keeps the namespace
+    // in the assembly so their using lines compile.
+    internal static partial class NamespaceMarker
     {
-        Off,
-        On,
-        TwoSided,
-        ShadowsOnly,
     }
 }
 
@@ -20,20 +17,11 @@ namespace UnityEngine
     {
         private bool m_Enabled = true;
         private Material[] m_Materials = new Material[0];
-        // The copies .material made for this renderer; Instantiate does not carry them over.
-        [NonSerialized]
-        private List<Material> m_Owned = new List<Material>();
-        private ShadowCastingMode m_ShadowCastingMode = ShadowCastingMode.On;
-        private bool m_ReceiveShadows = true;
         private MaterialPropertyBlock m_Block;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
 
         public bool isVisible => m_Enabled && !m_Destroyed && gameObject != null && gameObject.activeInHierarchy;
-
-        public ShadowCastingMode shadowCastingMode { get => m_ShadowCastingMode; set => m_ShadowCastingMode = value; }
-
-        public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
 
         public Material sharedMaterial
         {
@@ -52,46 +40,6 @@ namespace UnityEngine
         {
             get => (Material[])m_Materials.Clone();
             set => m_Materials = value != null ? (Material[])value.Clone() : new Material[0];
-        }
-
-        // Reading .material gives this renderer its own copy of the shared material, once.
-        public Material material
-        {
-            get
-            {
-                if (m_Materials.Length == 0)
-                {
-                    return null;
-                }
-                Instance(0);
-                return m_Materials[0];
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_Materials.Length; i++)
-                {
-                    Instance(i);
-                }
-                return (Material[])m_Materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        private void Instance(int index)
-        {
-            if (m_Materials[index] == null || m_Owned.Contains(m_Materials[index]))
-            {
-                return;
-            }
-            Material copy = new Material(m_Materials[index]);
-            copy.name = m_Materials[index].name + " (Instance)";
-            m_Materials[index] = copy;
-            m_Owned.Add(copy);
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -113,35 +61,6 @@ namespace UnityEngine
                 dest.CopyFrom(m_Block);
             }
         }
-
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
-
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = RenderedMesh();
-                Transform t = BoundsTransform();
-                if (mesh == null || t == null)
-                {
-                    return new Bounds(transform.position, Vector3.zero);
-                }
-                Bounds local = mesh.bounds;
-                Matrix4x4 m = t.localToWorldMatrix;
-                Vector3 lo = local.min;
-                Vector3 hi = local.max;
-                var world = new Bounds(m.MultiplyPoint3x4(lo), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                {
-                    world.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z)));
-                }
-                return world;
-            }
-        }
-
-        internal virtual Mesh RenderedMesh() => GetComponent<MeshFilter>()?.sharedMesh;
-
-        internal virtual Transform BoundsTransform() => transform;
     }
 
     public partial class MeshRenderer : Renderer
@@ -153,7 +72,6 @@ namespace UnityEngine
         private Mesh m_Mesh;
         private Transform[] m_Bones = new Transform[0];
         private Transform m_RootBone;
-        private bool m_UpdateWhenOffscreen;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
 
@@ -164,40 +82,13 @@ namespace UnityEngine
         }
 
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
-
-        public bool updateWhenOffscreen { get => m_UpdateWhenOffscreen; set => m_UpdateWhenOffscreen = value; }
-
-        internal override Mesh RenderedMesh() => m_Mesh;
-
-        internal override Transform BoundsTransform() => m_RootBone != null ? m_RootBone : transform;
-
     }
 
     public partial class MeshFilter : Component
     {
         private Mesh m_Mesh;
 
-        // The copy .mesh made for this filter; Instantiate does not carry it over.
-        [NonSerialized]
-        private Mesh m_Owned;
-
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-
-        // Reading .mesh gives this filter its own copy of the shared mesh, once.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && m_Mesh != m_Owned)
-                {
-                    m_Owned = (Mesh)m_Mesh.CloneObject();
-                    m_Owned.name = m_Mesh.name + " Instance";
-                    m_Mesh = m_Owned;
-                }
-                return m_Mesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public partial struct BoneWeight
@@ -218,8 +109,6 @@ namespace UnityEngine
         private Vector3[] m_Normals = new Vector3[0];
         private Vector4[] m_Tangents = new Vector4[0];
         private Vector2[] m_UV = new Vector2[0];
-        private Vector2[] m_UV2 = new Vector2[0];
-        private Color[] m_Colors = new Color[0];
         private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         private Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         private BoneWeight[] m_BoneWeights = new BoneWeight[0];
@@ -252,12 +141,6 @@ namespace UnityEngine
         {
             get => (Vector3[])m_Normals.Clone();
             set => m_Normals = value != null ? (Vector3[])value.Clone() : new Vector3[0];
-        }
-
-        public Vector4[] tangents
-        {
-            get => (Vector4[])m_Tangents.Clone();
-            set => m_Tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0];
         }
 
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
@@ -300,16 +183,6 @@ namespace UnityEngine
 
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
 
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            if (submesh >= m_SubMeshes.Count)
-            {
-                subMeshCount = submesh + 1;
-            }
-            m_SubMeshes[submesh] = (int[])triangles.Clone();
-            RecalculateBounds();
-        }
-
         public Matrix4x4[] bindposes
         {
             get => (Matrix4x4[])m_Bindposes.Clone();
@@ -323,19 +196,6 @@ namespace UnityEngine
         }
 
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
-
-        public void Clear()
-        {
-            m_Vertices = new Vector3[0];
-            m_Normals = new Vector3[0];
-            m_Tangents = new Vector4[0];
-            m_UV = new Vector2[0];
-            m_UV2 = new Vector2[0];
-            m_Colors = new Color[0];
-            m_SubMeshes = new List<int[]> { new int[0] };
-            m_BoneWeights = new BoneWeight[0];
-            m_Bounds = default;
-        }
 
         public void RecalculateBounds()
         {
@@ -454,24 +314,7 @@ namespace UnityEngine
             return shader;
         }
 
-        // Not Unity's: the shader under this name, naming the given properties (Material.HasProperty sees them).
-        public static Shader Create(string name, params string[] properties)
-        {
-            Shader shader = Find(name);
-            foreach (string property in properties)
-            {
-                shader.m_Properties.Add(PropertyToID(property));
-            }
-            return shader;
-        }
-
-        public static void SetGlobalFloat(string name, float value) => Globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public static void SetGlobalVector(string name, Vector4 value) => Globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out object v) && v is Vector4 f ? f : Vector4.zero;
 
         internal static void ResetGlobals()
@@ -483,9 +326,6 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
-
         private Shader m_Shader;
         private Dictionary<int, object> m_Values = new Dictionary<int, object>();
         private HashSet<string> m_Keywords = new HashSet<string>();
@@ -504,18 +344,6 @@ namespace UnityEngine
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
 
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
-
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
-
-        public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : 2000; set => m_RenderQueue = value; }
-
-        public string[] shaderKeywords
-        {
-            get => new List<string>(m_Keywords).ToArray();
-            set => m_Keywords = new HashSet<string>(value ?? new string[0]);
-        }
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_Shader = mat.m_Shader;
@@ -524,29 +352,18 @@ namespace UnityEngine
             m_RenderQueue = mat.m_RenderQueue;
         }
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => m_Values.ContainsKey(nameID) || (m_Shader != null && m_Shader.m_Properties.Contains(nameID));
 
         public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => m_Values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
-        public void SetVector(string name, Vector4 value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => m_Values[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
         public void SetFloat(string name, float value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v is float f ? f : v is int i ? i : 0f : 0f;
-        public void SetTexture(string name, Texture value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         internal override Object CloneObject()
         {
@@ -573,58 +390,28 @@ namespace UnityEngine
         }
 
         public bool HasProperty(int nameID) => m_Values.ContainsKey(nameID);
-        public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => m_Values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
-        public void SetVector(string name, Vector4 value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => m_Values[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
-        public void SetFloat(string name, float value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public void SetTexture(string name, Texture value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => m_Values.TryGetValue(nameID, out object v) ? v as Texture : null;
     }
 
     public enum FilterMode
     {
         Point,
         Bilinear,
-        Trilinear,
     }
 
     public enum TextureWrapMode
     {
         Repeat,
         Clamp,
-        Mirror,
-        MirrorOnce,
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        ARGB4444 = 2,
-        RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
-        RGB565 = 7,
-        R16 = 9,
-        DXT1 = 10,
-        DXT5 = 12,
-        RGBA4444 = 13,
-        BGRA32 = 14,
-        RHalf = 15,
-        RGHalf = 16,
-        RGBAHalf = 17,
-        RFloat = 18,
-        RGFloat = 19,
-        RGBAFloat = 20,
     }
 
     public partial class Texture : Object
@@ -657,11 +444,6 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-            : this(width, height, textureFormat, mipChain, false)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             m_Format = textureFormat;
@@ -669,12 +451,6 @@ namespace UnityEngine
             m_Linear = linear;
             Resize(width, height);
         }
-
-        public TextureFormat format => m_Format;
-
-        public bool isReadable => m_Readable;
-
-        internal bool IsLinear => m_Linear;
 
         internal void Resize(int w, int h)
         {
@@ -691,20 +467,6 @@ namespace UnityEngine
             }
             Array.Copy(colors, m_Pixels, colors.Length);
         }
-
-        public void SetPixels(Color[] colors)
-        {
-            var pixels = new Color32[colors.Length];
-            for (int i = 0; i < colors.Length; i++)
-            {
-                pixels[i] = colors[i];
-            }
-            SetPixels32(pixels);
-        }
-
-        public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
-
-        public void Apply() => Apply(true, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
         {
@@ -730,8 +492,6 @@ namespace UnityEngine
     public static partial class ImageConversion
     {
         private static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         // Reads the size from a PNG's IHDR; the pixels are not decoded. False for what is not a PNG.
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
@@ -792,25 +552,16 @@ namespace UnityEngine
         }
 
         public Texture2D texture => m_Texture;
-        public Rect rect => m_Rect;
-        public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
     }
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
         Point = 2,
-        Rectangle = 3,
-        Disc = 4,
     }
 
     public enum LightShadows
     {
         None,
-        Hard,
-        Soft,
     }
 
     public partial class Light : Behaviour
@@ -819,106 +570,33 @@ namespace UnityEngine
         private Color m_Color = Color.white;
         private float m_Intensity = 1f;
         private float m_Range = 10f;
-        private float m_SpotAngle = 30f;
         private LightShadows m_Shadows = LightShadows.None;
 
         public LightType type { get => m_Type; set => m_Type = value; }
         public Color color { get => m_Color; set => m_Color = value; }
         public float intensity { get => m_Intensity; set => m_Intensity = value; }
         public float range { get => m_Range; set => m_Range = value; }
-        public float spotAngle { get => m_SpotAngle; set => m_SpotAngle = value; }
         public LightShadows shadows { get => m_Shadows; set => m_Shadows = value; }
     }
 
     public enum ParticleSystemShapeType
     {
-        Sphere = 0,
-        Hemisphere = 2,
         Cone = 4,
-        Box = 5,
         Mesh = 6,
-        ConeVolume = 7,
-        Circle = 10,
-        SingleSidedEdge = 12,
-        MeshRenderer = 13,
-        SkinnedMeshRenderer = 14,
-        BoxShell = 15,
-        BoxEdge = 16,
-        Donut = 17,
-        Rectangle = 18,
-        Sprite = 19,
-        SpriteRenderer = 20,
     }
 
-    public enum ParticleSystemStopBehavior
-    {
-        StopEmittingAndClear,
-        StopEmitting,
-    }
-
-    // Nothing is simulated: it keeps its settings, whether it plays, and how many particles it was asked for.
+    // Nothing is simulated: it keeps its settings and whether it plays.
     public partial class ParticleSystem : Component
     {
         private bool m_EmissionEnabled = true;
         private float m_RateOverTime = 10f;
-        private bool m_ShapeEnabled = true;
         private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
         private Mesh m_ShapeMesh;
-        private float m_ShapeRadius = 1f;
         private bool m_PlayOnAwake = true;
-        private int m_MaxParticles = 1000;
         private bool m_Playing;
-        private int m_ParticleCount;
-
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Playing && m_EmissionEnabled;
-        public bool isStopped => !m_Playing;
-        public int particleCount => m_ParticleCount;
 
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
-
-        public void Play() => Play(true);
-
-        public void Play(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-            {
-                system.m_Playing = true;
-            }
-        }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-            {
-                system.m_Playing = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-                {
-                    system.m_ParticleCount = 0;
-                }
-            }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-            {
-                system.m_ParticleCount = 0;
-            }
-        }
-
-        public void Emit(int count)
-        {
-            m_ParticleCount = Math.Min(m_MaxParticles, m_ParticleCount + Math.Max(0, count));
-        }
-
-        private ParticleSystem[] Systems(bool withChildren) =>
-            withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         internal override void OnEngineAwake()
         {
@@ -926,20 +604,6 @@ namespace UnityEngine
             {
                 m_Playing = true;
             }
-        }
-
-        public partial struct MinMaxCurve
-        {
-            private float m_Constant;
-
-            public MinMaxCurve(float constant)
-            {
-                m_Constant = constant;
-            }
-
-            public float constant { get => m_Constant; set => m_Constant = value; }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public partial struct EmissionModule
@@ -953,8 +617,6 @@ namespace UnityEngine
 
             public bool enabled { get => m_System.m_EmissionEnabled; set => m_System.m_EmissionEnabled = value; }
 
-            public MinMaxCurve rateOverTime { get => m_System.m_RateOverTime; set => m_System.m_RateOverTime = value.constant; }
-
             public float rateOverTimeMultiplier { get => m_System.m_RateOverTime; set => m_System.m_RateOverTime = value; }
         }
 
@@ -967,13 +629,9 @@ namespace UnityEngine
                 m_System = system;
             }
 
-            public bool enabled { get => m_System.m_ShapeEnabled; set => m_System.m_ShapeEnabled = value; }
-
             public ParticleSystemShapeType shapeType { get => m_System.m_ShapeType; set => m_System.m_ShapeType = value; }
 
             public Mesh mesh { get => m_System.m_ShapeMesh; set => m_System.m_ShapeMesh = value; }
-
-            public float radius { get => m_System.m_ShapeRadius; set => m_System.m_ShapeRadius = value; }
         }
 
     }

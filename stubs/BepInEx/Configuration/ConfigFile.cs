@@ -20,10 +20,6 @@ namespace BepInEx.Configuration
         // Values read from the file whose entry is not bound yet; kept when the file is written.
         private readonly Dictionary<ConfigDefinition, string> _unbound = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -40,7 +36,6 @@ namespace BepInEx.Configuration
 
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

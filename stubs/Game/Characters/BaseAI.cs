@@ -97,8 +97,6 @@ public partial class BaseAI : MonoBehaviour
         m_character.SetRun(false);
     }
 
-    public bool IsAlerted() => m_alerted;
-
     public void SetAlerted(bool alerted)
     {
         if (m_alerted == alerted) return;

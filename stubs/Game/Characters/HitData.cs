@@ -5,21 +5,6 @@ using UnityEngine;
 // One hit: its damage by kind, where and from whom it comes, and what it carries with it.
 public partial class HitData
 {
-    [Flags]
-    public enum DamageType
-    {
-        Blunt = 1,
-        Slash = 2,
-        Pierce = 4,
-        Chop = 8,
-        Pickaxe = 16,
-        Fire = 32,
-        Frost = 64,
-        Lightning = 128,
-        Poison = 256,
-        Spirit = 512,
-    }
-
     public enum DamageModifier
     {
         Normal,
@@ -45,8 +30,6 @@ public partial class HitData
         public float m_lightning;
         public float m_poison;
         public float m_spirit;
-
-        public DamageTypes Clone() => this;
 
         public float GetTotalDamage() =>
             m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;

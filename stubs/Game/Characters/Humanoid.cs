@@ -60,8 +60,6 @@ public partial class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public VisEquipment GetVisEquipment() => m_visEquipment;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public override bool InAttack() => m_currentAttack != null;
 

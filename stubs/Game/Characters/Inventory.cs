@@ -18,8 +18,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
     public override int GetHashCode() => x * 397 ^ y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }
 
@@ -41,8 +39,6 @@ public partial class Inventory
         m_height = height;
     }
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => item != null && m_inventory.Contains(item);
 

@@ -19,9 +19,7 @@ public partial class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None,
             Material,
-            Consumable,
             OneHandedWeapon,
             Bow,
             Shield,
@@ -29,15 +27,12 @@ public partial class ItemDrop : MonoBehaviour
             TwoHandedWeaponLeft,
             Torch,
             Tool,
-            Ammo,
             Misc,
         }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
-        public int m_variant;
         public bool m_equipped;
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
@@ -54,10 +49,6 @@ public partial class ItemDrop : MonoBehaviour
             damage.Add(m_shared.m_damagesPerLevel, Mathf.Max(0, quality - 1));
             return damage;
         }
-
-        public Sprite GetIcon() =>
-            m_shared.m_icons != null && m_shared.m_icons.Length > 0
-                ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
         public bool IsWeapon()
         {

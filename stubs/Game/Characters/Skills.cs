@@ -8,17 +8,8 @@ public partial class Skills : MonoBehaviour
     public enum SkillType
     {
         None,
-        Swords,
-        Knives,
-        Clubs,
-        Polearms,
         Spears,
-        Blocking,
         Axes,
-        Bows,
-        Unarmed,
-        Pickaxes,
-        WoodCutting,
     }
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();

@@ -32,7 +32,6 @@ public partial class VisEquipment : MonoBehaviour
         Show(zdo.GetInt(LeftItemKey), null, m_leftHand, ref m_currentLeftItemHash, ref m_leftItemInstance);
     }
 
-    public int GetRightItemHash() => m_currentRightItemHash;
     public GameObject GetRightItemInstance() => m_rightItemInstance;
 
     public void SetRightItem(GameObject itemPrefab)

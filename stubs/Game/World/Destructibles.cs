@@ -9,10 +9,8 @@ public partial interface IDestructible
 
 public enum DestructibleType
 {
-    None,
     Default,
     Tree,
-    Character,
 }
 
 // A plain breakable thing (a young tree, a stump): it takes each kind of damage as its modifiers
@@ -198,10 +196,8 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         Wood,
         Stone,
         Iron,
-        HardWood,
         Marble,
         Ashstone,
-        Ancient,
         Grausten,
     }
 

@@ -190,8 +190,6 @@ public partial class GameCamera : MonoBehaviour
         m_shake = Mathf.MoveTowards(m_shake, 0f, m_shakeFade * Time.deltaTime);
     }
 
-    public float GetShake() => m_shake;
-
     public void AddShake(Vector3 point, float range, float strength, bool continous)
     {
         Vector3 view = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : transform.position;

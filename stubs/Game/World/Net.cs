@@ -162,30 +162,10 @@ public partial class ZNetView : MonoBehaviour
 
     public bool IsOwner() => m_zdo != null && m_owner;
 
-    public void ClaimOwnership()
-    {
-        if (m_zdo != null)
-        {
-            m_owner = true;
-        }
-    }
-
     // The view lets go of its record; the record itself stays.
     public void ResetZDO()
     {
         m_zdo = null;
-    }
-
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-        }
-        else
-        {
-            Object.Destroy(gameObject);
-        }
     }
 }
 

@@ -148,30 +148,6 @@ public partial class SEMan
         }
     }
 
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
-    {
-        StatusEffect effect = GetStatusEffect(nameHash);
-        if (effect == null)
-        {
-            return false;
-        }
-        Remove(effect, quiet ? null : "removed from");
-        return true;
-    }
-
-    // Every effect stopped and destroyed, as when the character goes.
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect effect in m_statusEffects.ToArray())
-        {
-            if (effect != null)
-            {
-                Remove(effect, quiet ? null : "removed from");
-            }
-        }
-        m_statusEffects.Clear();
-    }
-
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     public StatusEffect GetStatusEffect(int nameHash)

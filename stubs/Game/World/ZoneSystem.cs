@@ -38,6 +38,4 @@ public partial class ZoneSystem : MonoBehaviour
         height = 0f;
         return false;
     }
-
-    public float GetGroundHeight(Vector3 point) => GetGroundHeight(point, out float height) ? height : 0f;
 }
