@@ -79,8 +79,7 @@ public partial class TreeBase : MonoBehaviour, IDestructible
         {
             return;
         }
-        float chop = hit.m_toolTier >= m_minToolTier ? hit.m_damage.m_chop * HitData.DamageModifiers.Factor(m_damages.m_chop) : 0f;
-        if (WorldDamage.Take(m_nview, m_health, chop, "chop damage") > 0f)
+        if (WorldDamage.Take(m_nview, m_health, WorldDamage.Chop(hit, m_minToolTier, m_damages), "chop damage") > 0f)
         {
             return;
         }
@@ -121,8 +120,7 @@ public partial class TreeLog : MonoBehaviour, IDestructible
         {
             return;
         }
-        float chop = hit.m_toolTier >= m_minToolTier ? hit.m_damage.m_chop * HitData.DamageModifiers.Factor(m_damages.m_chop) : 0f;
-        if (WorldDamage.Take(m_nview, m_health, chop, "chop damage") > 0f)
+        if (WorldDamage.Take(m_nview, m_health, WorldDamage.Chop(hit, m_minToolTier, m_damages), "chop damage") > 0f)
         {
             return;
         }
@@ -252,6 +250,9 @@ internal static class WorldDamage
         }
         return false;
     }
+
+    internal static float Chop(HitData hit, int minToolTier, HitData.DamageModifiers modifiers) =>
+        hit.m_toolTier >= minToolTier ? hit.m_damage.m_chop * HitData.DamageModifiers.Factor(modifiers.m_chop) : 0f;
 
     internal static float Pickaxe(HitData hit, int minToolTier, HitData.DamageModifiers modifiers) =>
         hit.m_toolTier >= minToolTier ? hit.m_damage.m_pickaxe * HitData.DamageModifiers.Factor(modifiers.m_pickaxe) : 0f;
