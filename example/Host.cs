@@ -66,35 +66,43 @@ namespace LeviathanAxe.Example
         {
             string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith("#")) return true;
-            switch (words[0].ToLowerInvariant())
+            try
             {
-                case "spawn" when words.Length == 5:
-                    GameObject spawned = GameWorld.Spawn(words[1], Vector(words, 2));
-                    System.Console.WriteLine(spawned != null ? $"spawned {words[1]} at {spawned.transform.position}" : $"cannot spawn {words[1]}");
-                    return spawned != null;
-                case "look" when words.Length == 4:
-                    Player.SetLookDir(Vector(words, 1) - Player.m_eye.position);
-                    return true;
-                case "hold" when words.Length == 2: return Input(words[1], true);
-                case "release" when words.Length == 2: return Input(words[1], false);
-                case "press" when words.Length == 2:
-                    if (!Input(words[1], true)) return false;
-                    Frames(FrameTime);
-                    return Input(words[1], false);
-                case "wait" when words.Length == 2:
-                    Frames(float.Parse(words[1], CultureInfo.InvariantCulture));
-                    return true;
-                case "set" when words.Length == 3: return Set(words[1], words[2]);
-                case "status": Status(); return true;
-                case "destroy" when words.Length == 4: return DestroyAt(Vector(words, 1));
-                case "drop": return Drop();
-                case "peer": Peer(); return true;
-                case "quit":
-                    UnityEngine.Object.Destroy(_plugins[0]);
-                    Frames(FrameTime);
-                    ModuleStatus();
-                    Quit = true;
-                    return true;
+                switch (words[0].ToLowerInvariant())
+                {
+                    case "spawn" when words.Length == 5:
+                        GameObject spawned = GameWorld.Spawn(words[1], Vector(words, 2));
+                        System.Console.WriteLine(spawned != null ? $"spawned {words[1]} at {spawned.transform.position}" : $"cannot spawn {words[1]}");
+                        return spawned != null;
+                    case "look" when words.Length == 4:
+                        Player.SetLookDir(Vector(words, 1) - Player.m_eye.position);
+                        return true;
+                    case "hold" when words.Length == 2: return Input(words[1], true);
+                    case "release" when words.Length == 2: return Input(words[1], false);
+                    case "press" when words.Length == 2:
+                        if (!Input(words[1], true)) return false;
+                        Frames(FrameTime);
+                        return Input(words[1], false);
+                    case "wait" when words.Length == 2:
+                        Frames(float.Parse(words[1], CultureInfo.InvariantCulture));
+                        return true;
+                    case "set" when words.Length == 3: return Set(words[1], words[2]);
+                    case "status": Status(); return true;
+                    case "destroy" when words.Length == 4: return DestroyAt(Vector(words, 1));
+                    case "drop": return Drop();
+                    case "peer": Peer(); return true;
+                    case "quit":
+                        UnityEngine.Object.Destroy(_plugins[0]);
+                        Frames(FrameTime);
+                        ModuleStatus();
+                        Quit = true;
+                        return true;
+                }
+            }
+            catch (FormatException)
+            {
+                System.Console.WriteLine($"not a number in: {line}");
+                return false;
             }
             System.Console.WriteLine($"unknown command: {line}");
             return false;
@@ -163,7 +171,11 @@ namespace LeviathanAxe.Example
         {
             ZNetView piece = Physics.OverlapSphere(point, 1f).Select(c => c.GetComponentInParent<ZNetView>())
                 .FirstOrDefault(view => view != null && view.GetComponent<Character>() == null);
-            if (piece == null) return false;
+            if (piece == null)
+            {
+                System.Console.WriteLine($"nothing to destroy at {point}");
+                return false;
+            }
             System.Console.WriteLine($"destroyed {piece.name} at {piece.transform.position}");
             ZNetScene.instance.Destroy(piece.gameObject);
             return true;
@@ -173,7 +185,11 @@ namespace LeviathanAxe.Example
         {
             Inventory inventory = Player.GetInventory();
             ItemDrop.ItemData axe = inventory.GetAllItems().FirstOrDefault(LeviathanAxe.Content.LeviathanItem.Is);
-            if (axe == null) return false;
+            if (axe == null)
+            {
+                System.Console.WriteLine("no Leviathan in the inventory");
+                return false;
+            }
             if (Player.IsItemEquiped(axe)) Player.UnequipItem(axe, false);
             inventory.RemoveItem(axe);
             System.Console.WriteLine("the Leviathan left the inventory");

@@ -26,9 +26,11 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
+        // A value that does not read is warned of and ignored, as at the file read.
         public void SetSerializedValue(string value)
         {
-            BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
+            if (ConfigFile.TryParse(Definition, value, SettingType, out var read))
+                BoxedValue = read;
         }
 
         protected T ClampValue<T>(T value)

@@ -135,7 +135,7 @@ namespace BepInEx.Configuration
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
 
-        private static bool TryParse(ConfigDefinition definition, string text, Type type, out object value)
+        internal static bool TryParse(ConfigDefinition definition, string text, Type type, out object value)
         {
             try
             {
