@@ -348,7 +348,7 @@ namespace LeviathanAxe.Throwing
 
         private static bool HideKeyDown()
         {
-            return ZInput.GetButtonDown("Hide") || ZInput.GetButtonUp("JoyHide");
+            return ZInput.GetButtonDown("Hide") || ZInput.GetButtonDown("JoyHide");
         }
 
         private static bool RecallKeyDown()

@@ -139,7 +139,7 @@ public partial class Player : Humanoid
 
         if (ZInput.GetButtonDown("Dodge")) Dodge();
 
-        if (ZInput.GetButtonDown("Hide") || ZInput.GetButtonUp("JoyHide"))
+        if (ZInput.GetButtonDown("Hide") || ZInput.GetButtonDown("JoyHide"))
         {
             if (m_rightItem != null || m_leftItem != null) HideHandItems();
             else ShowHandItems();

@@ -31,7 +31,4 @@ public static partial class ZInput
 
     public static bool GetButtonDown(string name) =>
         s_buttons.TryGetValue(name, out ButtonState state) && state.Down && state.Frame == Time.frameCount;
-
-    public static bool GetButtonUp(string name) =>
-        s_buttons.TryGetValue(name, out ButtonState state) && !state.Down && state.Frame == Time.frameCount;
 }
