@@ -7,7 +7,7 @@ namespace LeviathanAxe
     /// Loads only when the base plugin is present; the module is handed to the hot-reload bridge
     /// rather than running itself.
     /// </summary>
-    [BepInDependency("cybetec.LeviathanAxe", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(BaseGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInPlugin(Guid, "LeviathanAxe Module", Version)]
     internal sealed class ModulePlugin : BaseUnityPlugin
     {

@@ -105,7 +105,7 @@ public static class LeviathanItem
         // icon.
         if (!GUIManager.IsHeadless())
         {
-            Sprite? icon = IconRenderer.Render(prefab, 128);
+            Sprite? icon = IconRenderer.Render(prefab);
             if (icon != null)
             {
                 shared.m_icons = new[] { icon };
@@ -306,7 +306,7 @@ public static class LeviathanItem
 
     internal static void CreateRecipe(GameObject prefab)
     {
-        CraftingStation? forge = PrefabManager.Instance.GetPrefab("forge")?.GetComponent<CraftingStation>();
+        CraftingStation? forge = PrefabManager.Instance.GetPrefab(VanillaPrefabs.Forge)?.GetComponent<CraftingStation>();
         if (forge == null)
         {
             Log.Error($"Crafting station \"{VanillaPrefabs.Forge}\" not found: the Leviathan cannot be crafted.");

@@ -41,7 +41,7 @@ public static class ThrownAxePrefab
         var pivot = new GameObject("pivot");
         pivot.transform.SetParent(root.transform, false);
 
-        var model = (GameObject)Object.Instantiate(attach.gameObject, pivot.transform, worldPositionStays: false);
+        var model = Object.Instantiate(attach.gameObject, pivot.transform, worldPositionStays: false);
         model.name = "model";
         model.SetActive(true);
         foreach (Collider collider in model.GetComponentsInChildren<Collider>(includeInactive: true))
@@ -71,8 +71,8 @@ public static class ThrownAxePrefab
         relay.m_center = center;
         // Stored relative to the centre, matching the model's new position under the pivot.
         relay.m_edge = edge - center;
-        relay.m_model = model.transform.Find("Model");
-        relay.m_trail = model.transform.Find("equiped/trail")?.GetComponent<MeleeWeaponTrail>();
+        relay.m_model = model.transform.Find(LeviathanItem.ModelChild);
+        relay.m_trail = model.transform.Find(LeviathanItem.TrailPath)?.GetComponent<MeleeWeaponTrail>();
         relay.m_sparks = root.transform.Find(SparksChild)?.GetComponent<ParticleSystem>();
         relay.m_light = root.transform.Find(LightChild)?.GetComponent<Light>();
 
@@ -133,13 +133,13 @@ public static class ThrownAxePrefab
     private static Vector3 BladeEdge(Transform model, Vector3 center)
     {
         // The 'edge' node from LeviathanItem is preferred; the trail midpoint is the fallback.
-        Transform? edge = model.Find("edge");
+        Transform? edge = model.Find(LeviathanItem.EdgeChild);
         if (edge != null)
         {
             return model.InverseTransformPoint(edge.position);
         }
 
-        Transform? trail = model.Find("equiped/trail");
+        Transform? trail = model.Find(LeviathanItem.TrailPath);
         Transform? trailBase = trail?.Find("base");
         Transform? trailTip = trail?.Find("tip");
         if (trailBase != null && trailTip != null)
@@ -169,7 +169,7 @@ public static class ThrownAxePrefab
                 continue;
             }
 
-            var copy = (GameObject)Object.Instantiate(effect.gameObject, root, worldPositionStays: false);
+            var copy = Object.Instantiate(effect.gameObject, root, worldPositionStays: false);
             copy.name = name;
             // Centres the effect on the root, whatever its offset was in the donor.
             copy.transform.localPosition = Vector3.zero;

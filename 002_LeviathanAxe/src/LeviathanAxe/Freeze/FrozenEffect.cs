@@ -25,7 +25,7 @@ namespace LeviathanAxe.Freeze
         {
             var effect = ScriptableObject.CreateInstance<FrozenEffect>();
             effect.name = EffectName;
-            effect.m_name = "$leviathanaxe_frozen";
+            effect.m_name = Content.Translations.Frozen;
             effect.m_category = "";
             effect.m_tooltip = "";
             effect.m_startMessage = "";
@@ -35,7 +35,7 @@ namespace LeviathanAxe.Freeze
             // ApplyDuration.
             effect.m_ttl = Settings.FreezeDuration.Value;
 
-            var frost = PrefabManager.Cache.GetPrefab<StatusEffect>("Frost");
+            var frost = PrefabManager.Cache.GetPrefab<StatusEffect>(Content.VanillaPrefabs.FrostStatusEffect);
             if (frost != null)
             {
                 effect.m_icon = frost.m_icon;
