@@ -46,7 +46,7 @@ namespace LeviathanAxe.Freeze
 
             // A tiny non-zero speed rather than zero keeps the pose held while the animator still
             // counts as running.
-            ___m_animator.speed = 0.0001f;
+            ___m_animator.speed = Frozen.HeldSpeed;
             FrozenLook.Cover(___m_character);
         }
     }

@@ -1,6 +1,6 @@
 using UnityEngine;
 using HarmonyLib;
-using LeviathanAxe;
+using LeviathanAxe.Content;
 
 namespace LeviathanAxe.Look
 {
@@ -115,7 +115,7 @@ namespace LeviathanAxe.Look
 
         private void Awake()
         {
-            Transform model = transform.Find("Model");
+            Transform model = transform.Find(LeviathanItem.ModelChild);
             _renderer = model != null ? model.GetComponent<Renderer>() : null;
             if (_renderer != null && _renderer.sharedMaterial != null)
                 _rest = _renderer.sharedMaterial.GetColor(EmissionColor);
@@ -184,7 +184,7 @@ namespace LeviathanAxe.Look
         {
             if (_light == null)
             {
-                Transform head = transform.Find("head");
+                Transform head = transform.Find(LeviathanItem.HeadChild);
                 var holder = new GameObject("rune_light");
                 holder.transform.SetParent(head != null ? head : transform, false);
                 _light = holder.AddComponent<Light>();

@@ -158,5 +158,5 @@ internal static class AxeNet
     /// <summary>
     /// Ticks are 100-nanosecond units: 1.5 seconds becomes 15,000,000.
     /// </summary>
-    internal static long NowTicks() => (long)(NowSeconds() * 10000000d);
+    internal static long NowTicks() => (long)(NowSeconds() * System.TimeSpan.TicksPerSecond);
 }

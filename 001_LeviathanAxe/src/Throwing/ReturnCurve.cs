@@ -66,7 +66,7 @@ namespace LeviathanAxe.Throwing
                 // resolves to zero.
                 if (_terrainMask == 0)
                 {
-                    _terrainMask = LayerMask.GetMask(["terrain"]);
+                    _terrainMask = LayerMask.GetMask("terrain");
                 }
                 return _terrainMask;
             }
@@ -118,7 +118,7 @@ namespace LeviathanAxe.Throwing
         }
         internal static float BaseArrivalLift(float span)
         {
-            return BaseLift(span) * 0.5f;
+            return BaseLift(span) * ArrivalLift;
         }
         /// <summary>
         /// Returns the point at a fraction of arc length rather than of the curve parameter, so
@@ -168,7 +168,7 @@ out float liftStart, out float liftEnd)
         {
             // Tests whether terrain will hit the axe.
             float baseStart = BaseLift(span);
-            float baseEnd = baseStart * 0.5f;
+            float baseEnd = baseStart * ArrivalLift;
             liftStart = baseStart;
             liftEnd = baseEnd;
             // The test uses a curve without lift; the base lifts enter through the weights in the

@@ -296,7 +296,7 @@ namespace LeviathanAxe.Throwing
             float floor = speed * LaunchSpeedRatio;
             var origin = transform.position;
             var launchVelocity = direction * floor;
-            BeginFlight(origin, launchVelocity, 0f, 0f, true, default(Vector3),
+            BeginFlight(origin, launchVelocity, FlightGravity, 0f, true, default(Vector3),
                 (speed - floor) / RampTime, speed, false, null, ReleaseBlendDistance);
         }
 
@@ -330,7 +330,7 @@ namespace LeviathanAxe.Throwing
             var speed = Settings.ThrowSpeed.Value;
             var floor = speed * LaunchSpeedRatio;
 
-            BeginFlight(releasePoint, direction * floor, 0f, 0f,
+            BeginFlight(releasePoint, direction * floor, FlightGravity, 0f,
                 true, default(Vector3), (speed - floor) / RampTime, speed, false,
                 handPosed ? releaseOrientation : (Quaternion?)null, ReleaseBlendDistance);
 
@@ -410,7 +410,7 @@ namespace LeviathanAxe.Throwing
                     // A second send of the same return keeps its clock.
                     var continued = previous.Phase == AxePhase.Returning
                         && (state.StartTicks == previous.StartTicks
-                            || state.StartTicks == previous.StartTicks + (long) (previous.Delay * 1E7f));
+                            || state.StartTicks == previous.StartTicks + (long) (previous.Delay * TimeSpan.TicksPerSecond));
                     if (!continued) ResetReturn();
 
                     _departed = false;
@@ -1102,7 +1102,7 @@ namespace LeviathanAxe.Throwing
                 var previous = _state;
                 _state = new AxeNetState {
                     Phase = AxePhase.Returning,
-                    StartTicks = previous.StartTicks + (long) (previous.Delay * 1E7f),
+                    StartTicks = previous.StartTicks + (long) (previous.Delay * TimeSpan.TicksPerSecond),
                     Position = _departPosition,
                     Rotation = _departRotation,
                     Target = ZDOID.None,
@@ -1594,7 +1594,7 @@ namespace LeviathanAxe.Throwing
 
                 // A charged vertical throw adds twice the frost of a horizontal one.
                 var frozen = character != null && Frozen.CanFreeze(character)
-                    && _keeper.Frost.Add(character, _horizontal ? 1f : 2f);
+                    && _keeper.Frost.Add(character, _horizontal ? FrostGauge.HorizontalFrost : FrostGauge.VerticalFrost);
                 hitData.m_statusEffectHash = frozen ? FrozenEffect.Hash : 0;
 
                 // A horizontal throw to the legs staggers.
