@@ -25,12 +25,12 @@ internal static class BodySurface
         normal = -direction;
         anchor = null;
         var reach = Mathf.Clamp(character.GetRadius() * ReachRatio, MinReach, MaxReach);
-        var header = float.MaxValue;
-        var near = float.MaxValue;
-        var surfaced = point;
-        var guinea = -direction;
+        var firstAlong = float.MaxValue;
+        var nearestSqrDistance = float.MaxValue;
+        var nearestSurface = point;
+        var nearestNormal = -direction;
         SkinnedMeshRenderer hit = null, fallback = null;
-        int bone = -1, vertex = -1;
+        int hitVertex = -1, fallbackVertex = -1;
         foreach (var renderer in character.GetComponentsInChildren<SkinnedMeshRenderer>())
         {
             var mesh = renderer.sharedMesh;
@@ -51,7 +51,7 @@ internal static class BodySurface
             {
                 continue;
             }
-            var worldNormal = normals != null && normals.Length == vertices.Length;
+            var hasNormals = normals != null && normals.Length == vertices.Length;
             var skinning = new Matrix4x4[bones.Length];
             for (var i = 0; i < bones.Length; i++)
             {
@@ -64,7 +64,7 @@ internal static class BodySurface
                 var weight = weights[i];
                 var world = SkinPoint(skinning, weight, vertices[i]);
                 var offset = world - point;
-                var lateral = offset.sqrMagnitude;
+                var sqrDistance = offset.sqrMagnitude;
                 var along = Vector3.Dot(offset, direction);
                 var across = (offset - direction * along).magnitude;
                 // A point counts as facing when it lies within reach of the hit's line and no more
@@ -72,40 +72,40 @@ internal static class BodySurface
                 var facing = along > -reach && across < reach;
                 // Points that neither face the line nor beat the nearest distance so far cannot
                 // change any result.
-                if (!facing && lateral >= near)
+                if (!facing && sqrDistance >= nearestSqrDistance)
                 {
                     continue;
                 }
-                var facingNormal = worldNormal ? SkinNormal(skinning, weight, normals[i]) : -direction;
+                var vertexNormal = hasNormals ? SkinNormal(skinning, weight, normals[i]) : -direction;
                 // Among facing points, the one furthest back along the direction wins, the first
                 // skin the throw would meet.
-                if (facing && along < header)
+                if (facing && along < firstAlong)
                 {
-                    header = along;
+                    firstAlong = along;
                     surface = world;
-                    normal = facingNormal;
+                    normal = vertexNormal;
                     hit = renderer;
-                    bone = i;
+                    hitVertex = i;
                 }
-                if (lateral < near)
+                if (sqrDistance < nearestSqrDistance)
                 {
-                    near = lateral;
-                    surfaced = world;
-                    guinea = facingNormal;
+                    nearestSqrDistance = sqrDistance;
+                    nearestSurface = world;
+                    nearestNormal = vertexNormal;
                     fallback = renderer;
-                    vertex = i;
+                    fallbackVertex = i;
                 }
             }
         }
         // When nothing faced the line, the nearest vertex by straight distance is used instead.
         if (hit == null && fallback != null)
         {
-            surface = surfaced;
-            normal = guinea;
+            surface = nearestSurface;
+            normal = nearestNormal;
             hit = fallback;
-            bone = vertex;
+            hitVertex = fallbackVertex;
         }
-        anchor = hit != null ? SkinAnchor.Create(hit, bone) : null;
+        anchor = hit != null ? SkinAnchor.Create(hit, hitVertex) : null;
         if (anchor == null)
         {
             return false;
