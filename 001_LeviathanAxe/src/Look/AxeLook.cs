@@ -12,7 +12,7 @@ namespace LeviathanAxe.Look
         private Player _player;
         private GameObject _held;
         private RuneBreath _breath;
-        private int _leviathan;
+        private int _leviathanHash;
 
         private void Awake()
         {
@@ -36,11 +36,11 @@ namespace LeviathanAxe.Look
             _breath = null;
             // The hash is cached once the prefab is known. It stays 0 until the prefab exists, and
             // is computed again on later calls until then.
-            if (_leviathan == 0 && LeviathanItem.Prefab != null)
-                _leviathan = LeviathanItem.Prefab.name.GetStableHashCode();
+            if (_leviathanHash == 0 && LeviathanItem.Prefab != null)
+                _leviathanHash = LeviathanItem.Prefab.name.GetStableHashCode();
 
             // The check uses the VisEquipment's item hash, not the object.
-            if (item == null || GameAccess.VisibleRightItem(visual) != _leviathan) return;
+            if (item == null || GameAccess.VisibleRightItem(visual) != _leviathanHash) return;
 
             _breath = item.GetComponent<RuneBreath>();
             if (_breath == null) _breath = item.AddComponent<RuneBreath>();

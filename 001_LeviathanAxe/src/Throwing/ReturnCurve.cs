@@ -81,8 +81,8 @@ namespace LeviathanAxe.Throwing
         /// </summary>
         internal static float Pace(float time)
         {
-            float decorated = Mathf.Clamp01(time) + 2f;
-            return 6f / (decorated * decorated);
+            float shifted = Mathf.Clamp01(time) + 2f;
+            return 6f / (shifted * shifted);
         }
         /// <summary>
         /// Splits normalized time into a constant-acceleration launch window followed by constant

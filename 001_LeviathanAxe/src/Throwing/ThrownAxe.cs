@@ -227,8 +227,8 @@ namespace LeviathanAxe.Throwing
             axe._light = relay.m_light;
 
             // A thrown axe carries its own rune breath.
-            var prims = relay.m_model != null ? relay.m_model.parent : null;
-            if (prims != null) prims.gameObject.AddComponent<RuneBreath>();
+            var modelRoot = relay.m_model != null ? relay.m_model.parent : null;
+            if (modelRoot != null) modelRoot.gameObject.AddComponent<RuneBreath>();
             return axe;
         }
 
@@ -561,16 +561,16 @@ namespace LeviathanAxe.Throwing
             var normal = _stuckNormal.sqrMagnitude > 0.5f ? _stuckNormal.normalized : Vector3.left;
 
             // Back out along the handle unless the entry is too glancing for it.
-            var vertical = Vector3.left;
+            var handle = Vector3.left;
             // Backs out along the handle (local -X) when that is within about 45° of the surface
             // normal; a more glancing entry leaves along the average of the two.
-            var exitDirection = Vector3.Dot(vertical, normal) >= MinRipExit
-                ? vertical : (vertical + normal).normalized;
+            var exitDirection = Vector3.Dot(handle, normal) >= MinRipExit
+                ? handle : (handle + normal).normalized;
             // The extra depth makes an axe sunk into a body pull fully clear.
             ripOut = exitDirection * (RipOutDistance + _stuckDepth);
 
-            var wiggleAxis3 = Vector3.Cross(Vector3.forward, normal);
-            wiggleAxis = wiggleAxis3.sqrMagnitude > 1E-4f ? wiggleAxis3.normalized : Vector3.up;
+            var axis = Vector3.Cross(Vector3.forward, normal);
+            wiggleAxis = axis.sqrMagnitude > 1E-4f ? axis.normalized : Vector3.up;
         }
 
         void SetLifts(Vector3 from, Vector3 target)
@@ -851,8 +851,8 @@ namespace LeviathanAxe.Throwing
                 return;
             }
 
-            AnchoredPose(out var anchored, out var initial);
-            Place(anchored, initial);
+            AnchoredPose(out var anchored, out var rotation);
+            Place(anchored, rotation);
         }
 
         void UpdateReturn()
@@ -893,7 +893,7 @@ namespace LeviathanAxe.Throwing
 
             var arc = ReturnCurve.Evaluate(_departPosition, position,
                 Vector3.Cross(Vector3.up, heading), heading, _state.Span, Settings.CurveAmount.Value,
-                liftStart, liftEnd, eased, out var blend);
+                liftStart, liftEnd, eased, out var tangent);
             var floored = ReturnCurve.Floor(arc, eased);
 
             // Lifted off the ground, the axe faces the way it actually moves.
@@ -902,8 +902,8 @@ namespace LeviathanAxe.Throwing
             // does not point into the ground.
             if (floored.y - arc.y > 0.01f && toward.sqrMagnitude > 1E-6f) {
                 _direction = toward.normalized;
-            } else if (blend.sqrMagnitude > 1E-4f) {
-                _direction = blend.normalized;
+            } else if (tangent.sqrMagnitude > 1E-4f) {
+                _direction = tangent.normalized;
             }
 
             // The tumble runs until the catch blend begins.
@@ -983,13 +983,13 @@ namespace LeviathanAxe.Throwing
 
             var gate = Mathf.Max(0f, _state.Delay - RipOutTime);
             var tip = basePosition + baseRotation * _edge;
-            var tightDegrees = _state.RipOut.magnitude;
-            var tightAxis = tightDegrees > 1E-4f ? _state.RipOut / tightDegrees : Vector3.zero;
+            var ripDistance = _state.RipOut.magnitude;
+            var ripAxis = ripDistance > 1E-4f ? _state.RipOut / ripDistance : Vector3.zero;
 
             // A wiggle along the exit line also lifts the axe a little.
-            var inWound = tightDegrees > 1E-4f && _state.WiggleAxis.sqrMagnitude > 0.25f
-                && Vector3.Dot(_state.WiggleAxis.normalized, tightAxis) > 0.99f
-                ? Mathf.Min(LyingRaise, tightDegrees) : 0f;
+            var raise = ripDistance > 1E-4f && _state.WiggleAxis.sqrMagnitude > 0.25f
+                && Vector3.Dot(_state.WiggleAxis.normalized, ripAxis) > 0.99f
+                ? Mathf.Min(LyingRaise, ripDistance) : 0f;
 
             if (gate > 0f && elapsed < gate) {
                 // The wiggle: a whole number of swings, growing over the wait.
@@ -1002,8 +1002,8 @@ namespace LeviathanAxe.Throwing
                 var axis = _state.WiggleAxis.sqrMagnitude > 0.25f ? _state.WiggleAxis.normalized : Vector3.up;
                 var framed = baseRotation * Quaternion.AngleAxis(swing, axis);
 
-                var grown = inWound * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(waited * 3f));
-                Place(tip - framed * _edge + baseRotation * (tightAxis * grown), framed);
+                var grown = raise * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(waited * 3f));
+                Place(tip - framed * _edge + baseRotation * (ripAxis * grown), framed);
             } else {
                 // The rip-out itself: the axe eases out along its exit line.
                 RipBite(tip, baseRotation);
@@ -1011,7 +1011,7 @@ namespace LeviathanAxe.Throwing
                 var walked = Mathf.Clamp01((elapsed - gate) / RipOutTime);
                 // Ease-out: fast away from the surface, slowing near the end.
                 walked = 1f - (1f - walked) * (1f - walked);
-                var reach = inWound > 0f ? Mathf.Lerp(inWound / tightDegrees, 1f, walked) : walked;
+                var reach = raise > 0f ? Mathf.Lerp(raise / ripDistance, 1f, walked) : walked;
                 Place(basePosition + baseRotation * (_state.RipOut * reach), baseRotation);
             }
 
@@ -1236,10 +1236,10 @@ namespace LeviathanAxe.Throwing
         static bool Grazing(Vector3 direction, Vector3 normal)
         {
             if (normal.sqrMagnitude < 0.01f) return false;
-            var horizontal = Vector3.Dot(-direction, normal.normalized);
+            var sine = Vector3.Dot(-direction, normal.normalized);
             // A hit counts as grazing when the flight meets the surface within GlanceAngle (8°) of
             // its plane: the dot with the reversed direction is the sine of that angle.
-            return horizontal > 0f && horizontal < Mathf.Sin(GlanceAngle * Mathf.Deg2Rad);
+            return sine > 0f && sine < Mathf.Sin(GlanceAngle * Mathf.Deg2Rad);
         }
 
         void Glance(Vector3 at, Vector3 velocity, Vector3 normal, float blendLeft)
@@ -1249,10 +1249,8 @@ namespace LeviathanAxe.Throwing
 
             var origin = at + normal * GlanceClearance;
             var deflected = Vector3.Reflect(velocity, normal) * GlanceSpeedRatio;
-            var falls = RicochetGravity;
-
             // Continues in the flight's own spin.
-            BeginFlight(origin, deflected, falls, _spin, false, default(Vector3), 0f, 0f,
+            BeginFlight(origin, deflected, RicochetGravity, _spin, false, default(Vector3), 0f, 0f,
                 false, blendLeft > 0f ? _pivot.rotation : (Quaternion?)null, blendLeft);
         }
 
@@ -1699,13 +1697,13 @@ namespace LeviathanAxe.Throwing
             // A horizontal-throw blade axis is world up; a vertical throw moving straight up or
             // down gives a zero cross product, so the kick supplies the axis.
             if (blade.sqrMagnitude < 0.01f) blade = Vector3.Cross(Vector3.up, kick);
-            var plane = Quaternion.AngleAxis(
+            var tumbleAxis = Quaternion.AngleAxis(
                 Random.Range(-MaxTumbleTilt, MaxTumbleTilt), kick) * blade.normalized;
             _striking = false;
             _looseLanding = true;
 
             var lob = kick * Random.Range(MinBounceSpeed, MaxBounceSpeed) + Vector3.up * BounceLift;
-            BeginFlight(at, lob, BounceGravity, 0f, false, plane);
+            BeginFlight(at, lob, BounceGravity, 0f, false, tumbleAxis);
         }
 
         /// <summary>
@@ -2097,8 +2095,8 @@ namespace LeviathanAxe.Throwing
                 // sets one.
                 if (bone == null && go.GetComponent<Character>() == null) {
                     var point = _anchor.TransformPoint(_anchorPosition);
-                    var handle = _anchor.rotation * _anchorRotation * _edge;
-                    _sway = TreeSway.Find(go, point + handle);
+                    var edge = _anchor.rotation * _anchorRotation * _edge;
+                    _sway = TreeSway.Find(go, point + edge);
                 }
             }
         }
@@ -2125,43 +2123,39 @@ namespace LeviathanAxe.Throwing
                 up = along * normal + Mathf.Sin(MinBladeTilt * Mathf.Deg2Rad) * seed.normalized;
             }
 
-            var anchor = Vector3.ProjectOnPlane(-normal, up).normalized;
-            var side = Vector3.Cross(anchor, up);
+            var inward = Vector3.ProjectOnPlane(-normal, up).normalized;
+            var side = Vector3.Cross(inward, up);
 
             // Flips the whole frame so the head points the way the throw came from; a lead of 0
             // leaves it as it is.
             if (HeadLead(side, direction, point) < 0) { up = -up; side = -side; }
 
-            // yNormal is the sine of the up's angle to the normal. Dividing the desired lift by it
+            // normalSine is the sine of the up's angle to the normal. Dividing the desired lift by it
             // gives the handle lift measured against the surface rather than against the up;
             // Min(1) keeps Asin defined. For example at the 45° clamp a 25° lift needs
             // asin(0.4226/0.7071) ≈ 36.7°.
-            var yNormal = Mathf.Sqrt(Mathf.Max(1E-4f, 1 - along * along));
-            var yLift = Mathf.Asin(Mathf.Min(1f, Mathf.Sin((HandleLift + Random.Range(-LiftSpread, LiftSpread)) * Mathf.Deg2Rad) / yNormal));
-            return Quaternion.LookRotation(side * Mathf.Cos(yLift) + anchor * Mathf.Sin(yLift), up);
+            var normalSine = Mathf.Sqrt(Mathf.Max(1E-4f, 1 - along * along));
+            var lift = Mathf.Asin(Mathf.Min(1f, Mathf.Sin((HandleLift + Random.Range(-LiftSpread, LiftSpread)) * Mathf.Deg2Rad) / normalSine));
+            return Quaternion.LookRotation(side * Mathf.Cos(lift) + inward * Mathf.Sin(lift), up);
         }
 
         /// <summary>
         /// Which side the head leads on: read off the flight direction, then off the height,
         /// then off the line from the thrower to the point.
         /// </summary>
-        float HeadLead(Vector3 along, Vector3 direction, Vector3 point)
+        float HeadLead(Vector3 side, Vector3 direction, Vector3 point)
         {
-            float lead;
+            float lead = Vector3.Dot(side, direction);
+            // Each test is only trusted when at least HeadOnLead (0.3) strong, otherwise the
+            // next cue is tried; the last fallback returns 0.
+            if (Mathf.Abs(lead) >= HeadOnLead) return lead;
 
-            {
-                lead = Vector3.Dot(along, direction);
-                // Each test is only trusted when at least HeadOnLead (0.3) strong, otherwise the
-                // next cue is tried; the last fallback returns 0.
-                if (Mathf.Abs(lead) >= HeadOnLead) return lead;
-            }
-
-            lead = along.y;
+            lead = side.y;
             if (Mathf.Abs(lead) >= HeadOnLead) return lead;
 
             if (_thrower == null) return 0f;
             var toward = point - _thrower.transform.position;
-            lead = toward.sqrMagnitude > 1E-4f ? Vector3.Dot(along, toward.normalized) : 0f;
+            lead = toward.sqrMagnitude > 1E-4f ? Vector3.Dot(side, toward.normalized) : 0f;
 
             return Mathf.Abs(lead) >= HeadOnLead ? lead : 0f;
         }
@@ -2292,11 +2286,11 @@ namespace LeviathanAxe.Throwing
                     }
 
                     if (vertical <= 0.99f) {
-                        var vertical3 = Quaternion.LookRotation(direction, Vector3.up) * Vector3.up;
-                        var shared = Vector3.ProjectOnPlane(up, direction);
+                        var standardUp = Quaternion.LookRotation(direction, Vector3.up) * Vector3.up;
+                        var projected = Vector3.ProjectOnPlane(up, direction);
                         up = Quaternion.AngleAxis(
-                            Vector3.SignedAngle(shared, vertical3, direction)
-                            * Mathf.InverseLerp(0.99f, 0.95f, vertical), direction) * shared;
+                            Vector3.SignedAngle(projected, standardUp, direction)
+                            * Mathf.InverseLerp(0.99f, 0.95f, vertical), direction) * projected;
                     }
                 }
             }
