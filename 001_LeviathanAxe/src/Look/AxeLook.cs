@@ -1,6 +1,4 @@
 using UnityEngine;
-using HarmonyLib;
-using LeviathanAxe;
 using LeviathanAxe.Content;
 
 namespace LeviathanAxe.Look

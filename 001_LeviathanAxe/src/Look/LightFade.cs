@@ -1,5 +1,4 @@
 using UnityEngine;
-using HarmonyLib;
 using LeviathanAxe.Content;
 
 namespace LeviathanAxe.Look

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using LeviathanAxe;
 using LeviathanAxe.Content;
 
 namespace LeviathanAxe.Throwing

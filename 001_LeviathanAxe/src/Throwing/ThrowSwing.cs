@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using LeviathanAxe;
 using LeviathanAxe.Look;
 
 namespace LeviathanAxe.Throwing
