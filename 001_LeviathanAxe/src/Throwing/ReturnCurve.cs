@@ -168,7 +168,7 @@ out float liftStart, out float liftEnd)
         {
             // Tests whether terrain will hit the axe.
             float baseStart = BaseLift(span);
-            float baseEnd = baseStart * ArrivalLift;
+            float baseEnd = BaseArrivalLift(span);
             liftStart = baseStart;
             liftEnd = baseEnd;
             // The test uses a curve without lift; the base lifts enter through the weights in the
